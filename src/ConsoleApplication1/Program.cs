@@ -19,8 +19,14 @@ namespace ConsoleApplication1
 
                 foreach (var item in processList)
                 {
-                    if (item.ProcessName == "CRM")
-                        isRunning = true;
+                    try
+                    {
+                        if (item.ProcessName == "CRM")
+                            isRunning = true;
+                    }
+                    catch (System.InvalidOperationException)
+                    {
+                    }
                 }
 
             } while (isRunning);

@@ -22,9 +22,15 @@ namespace updateClientKeeper
                 flag = false;
                 foreach (Process p in ps)
                 {
-                    if (p.ProcessName == "Client Keeper")
+                    try
                     {
-                        flag = true;
+                        if (p.ProcessName == "Client Keeper")
+                        {
+                            flag = true;
+                        }
+                    }
+                    catch (InvalidOperationException)
+                    {
                     }
                 }
             } while (flag);
