@@ -8,13 +8,13 @@ namespace ConsoleApplication1
     {
         static void Main(string[] args)
         {
-            var appPath = "init value";
+            string appPath;
             var isRunning = true;
             // Polls with no delay until no process named "CRM" remains, since the executable
             // cannot be replaced while it is running; "." means the local machine.
             do
             {
-                var processList = System.Diagnostics.Process.GetProcesses(".");
+                var processList = Process.GetProcesses(".");
                 isRunning = false;
 
                 foreach (var item in processList)
@@ -34,17 +34,15 @@ namespace ConsoleApplication1
             //read the installed executable's path from appPath.dat
             using (StreamReader reader = new StreamReader(System.Windows.Forms.Application.StartupPath + "\\appPath.dat"))
             {
-                {
-                    // Only the first line is used as the target path.
-                    appPath = reader.ReadLine();
-                }
+                // Only the first line is used as the target path.
+                appPath = reader.ReadLine();
             }
 
-            var billExcPath = System.Windows.Forms.Application.StartupPath + "\\update\\CRM.exe";
+            var updateExePath = System.Windows.Forms.Application.StartupPath + "\\update\\CRM.exe";
             if (File.Exists(appPath))
                 File.Delete(appPath);
             // Overwrite is set, so the copy also succeeds if the delete above was skipped.
-            File.Copy(billExcPath, appPath, true);
+            File.Copy(updateExePath, appPath, true);
         }
     }
 }
