@@ -13,34 +13,34 @@ namespace updateClientKeeper
         {
             string appPath;
 
-            bool flag = true;
+            bool isRunning = true;
             do
             {
                 // Busy-waits with no delay until no process named "Client Keeper" remains, so the
                 // installed executable is no longer locked when it is replaced below.
                 Process[] ps = Process.GetProcesses(".");
-                flag = false;
+                isRunning = false;
                 foreach (Process p in ps)
                 {
                     try
                     {
                         if (p.ProcessName == "Client Keeper")
                         {
-                            flag = true;
+                            isRunning = true;
                         }
                     }
                     catch (InvalidOperationException)
                     {
                     }
                 }
-            } while (flag);
+            } while (isRunning);
 
             {
-                string updatev = "";
+                string updateVersion;
 
                 using (StreamReader sr = new StreamReader(Application.StartupPath + "\\updateinfo.dat"))
                 {
-                    updatev = sr.ReadLine();
+                    updateVersion = sr.ReadLine();
                 }
                 // The version string was already read, so the marker file is removed before its
                 // name could be moved into the version folder with the others.
@@ -76,7 +76,7 @@ namespace updateClientKeeper
                     // The version folder is created beside this helper's folder, not inside it, so
                     // moving files into it never copies a folder into itself.
                     baseDir = baseDir.Parent;
-                    baseDir = baseDir.CreateSubdirectory(updatev);
+                    baseDir = baseDir.CreateSubdirectory(updateVersion);
 
 
                     //删除文件
@@ -96,13 +96,13 @@ namespace updateClientKeeper
                     }
 
 
-                    CopyDir(Application.StartupPath, baseDir);
+                    MoveDir(Application.StartupPath, baseDir);
                 }
             }
            
         }
 
-        private static void CopyDir(string curr_dir, DirectoryInfo dest_dir)
+        private static void MoveDir(string curr_dir, DirectoryInfo dest_dir)
         {
             try
             {
@@ -112,7 +112,7 @@ namespace updateClientKeeper
                     DirectoryInfo subdir = dest_dir.CreateSubdirectory(new DirectoryInfo(dirs[i]).Name);
                     // Recursion runs first, so the deepest folders are emptied before their
                     // parents' files are moved.
-                    CopyDir(dirs[i], subdir);
+                    MoveDir(dirs[i], subdir);
 
                     //删除文件
                     string[] files = Directory.GetFiles(dirs[i]);
